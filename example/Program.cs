@@ -56,6 +56,9 @@ void Act(bool spawn, bool chase)
     }
 }
 
+void ReportCamera() =>
+    Console.WriteLine("Game: MusicEnemyNear.Camera = " + (Object.FindAnyObjectByType<MusicEnemyNear>().Camera?.name ?? "none"));
+
 void Report(string when)
 {
     foreach (EnemyParent spawned in director.enemiesSpawned)
@@ -68,7 +71,7 @@ void Report(string when)
     }
 }
 
-Console.WriteLine("Game: MusicEnemyNear.Camera = " + (Object.FindAnyObjectByType<MusicEnemyNear>().Camera?.name ?? "none"));
+ReportCamera();
 Act(spawn: true, chase: false);
 for (int frame = 1; frame <= 22; frame++)
 {
@@ -83,4 +86,4 @@ for (int frame = 1; frame <= 22; frame++)
 
 Console.WriteLine("Game: enemiesDifficulty3[0] = " + director.enemiesDifficulty3[0].name);
 Console.WriteLine("Game: helper " + (GameObject.Find("Insta(Clone)") == null ? "gone" : "still in the scene"));
-Console.WriteLine("Game: MusicEnemyNear.Camera = " + (Object.FindAnyObjectByType<MusicEnemyNear>().Camera?.name ?? "none"));
+ReportCamera();

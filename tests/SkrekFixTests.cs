@@ -91,7 +91,7 @@ public class SkrekFixTests
     public void Each_failure_of_the_replacement_is_logged()
     {
         Host.Start(typeof(ShrekPatch));
-        EnemyDirector director = Host.Director(new EnemySetup());
+        Host.Director(new EnemySetup());
 
         ShrekEnemyReplacer.ReplaceDifficulty3Enemy("NoSetup");
         Resources.Add("EnemySetups/Enemy - Shrek", new EnemySetup());

@@ -117,9 +117,8 @@ public class MusicEnemyNear : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Logic()
     {
-        Transform listener = Camera.transform;
+        _ = Camera.transform;
         foreach (EnemyParent enemyParent in EnemyDirector.instance.enemiesSpawned)
             _ = enemyParent.GetComponentInChildren<Enemy>(true).CenterTransform.gameObject;
-        _ = listener.gameObject;
     }
 }
