@@ -61,6 +61,15 @@ public class AnimacionesTests
     }
 
     [Fact]
+    public void A_scene_without_a_director_such_as_the_menu_loads_without_an_error()
+    {
+        Host.Start(typeof(MiMod));
+
+        SceneManager.LoadScene("Menu");
+        Assert.DoesNotContain("[Error", Host.Log.ToString());
+    }
+
+    [Fact]
     public void Anims_mirrors_Animation_System_onto_Shrek_and_copies_nothing_when_one_is_missing()
     {
         Host.Start(typeof(MiMod));

@@ -14,9 +14,10 @@ namespace Animaciones
             enemySetupMod = MiMod.enemySetupMod;
 
 			director = Object.FindAnyObjectByType<EnemyDirector>();
-			// Replaces the first hardest-difficulty entry; needs an EnemyDirector in the scene and
-			// a non-empty list.
-			director.enemiesDifficulty3[0] = enemySetupMod;
+			// Replaces the first hardest-difficulty entry; scenes without an EnemyDirector, such as
+			// the menu, are left alone. The list must not be empty.
+			if (director != null)
+				director.enemiesDifficulty3[0] = enemySetupMod;
 		}	
 
 		void Start()

@@ -239,6 +239,13 @@ namespace SkrekFixMod
             // Create one forced AudioSource for this specific enemy.
             if (!forcedSources.TryGetValue(owner, out AudioSource forcedSource) || forcedSource == null)
             {
+                // Entries of enemies destroyed while chasing are dropped before a new one is added.
+                foreach (EnemyHeadAnimationSystem stale in new List<EnemyHeadAnimationSystem>(forcedSources.Keys))
+                {
+                    if (stale == null)
+                        forcedSources.Remove(stale);
+                }
+
                 forcedSource = owner.gameObject.AddComponent<AudioSource>();
 
                 forcedSource.loop = true;
