@@ -65,18 +65,18 @@ namespace Animaciones
 
         private void LoadAssets()
         {
-            AssetBundle assetBundle1 = LoadAssetBundle("Insta");
-            if (assetBundle1 != null)
+            AssetBundle assetBundle = LoadAssetBundle("Insta");
+            if (assetBundle != null)
             {
-                if (assetBundle1.isStreamedSceneAssetBundle)
+                if (assetBundle.isStreamedSceneAssetBundle)
                 {
                     Logger.LogWarning("El AssetBundle contiene escenas, no objetos. Verifica el contenido.");
                 }
                 // These paths must match the names stored in the bundle; a miss leaves the field
                 // null and is only logged below.
-                enemySetupOrigin = assetBundle1.LoadAsset<EnemySetup>("Assets/REPO/Game/ScriptableObjects/EnemySetup/Enemy - Head.asset");
-				enemySetupMod = assetBundle1.LoadAsset<EnemySetup>("Assets/mod/Enemy - Shrek.asset");
-				inst = assetBundle1.LoadAsset<GameObject>("Assets/mod/Insta.prefab");
+                enemySetupOrigin = assetBundle.LoadAsset<EnemySetup>("Assets/REPO/Game/ScriptableObjects/EnemySetup/Enemy - Head.asset");
+				enemySetupMod = assetBundle.LoadAsset<EnemySetup>("Assets/mod/Enemy - Shrek.asset");
+				inst = assetBundle.LoadAsset<GameObject>("Assets/mod/Insta.prefab");
 				
 
 				if (inst != null)
